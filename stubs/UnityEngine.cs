@@ -83,9 +83,7 @@ namespace UnityEngine
         public Vector3 position;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     /// <summary>The engine's fixed-step loop.</summary>
     public static class EngineLoop
