@@ -68,8 +68,8 @@ namespace ElvoNia
         private static readonly Dictionary<int, Vector3> _frozen = new Dictionary<int, Vector3>();
 
         // 米斯历克斯本体与第四阶段本体的 BodyIndex，首次需要时查询。
-        private static BodyIndex _brotherIndex = (BodyIndex)(-1);
-        private static BodyIndex _hurtIndex = (BodyIndex)(-1);
+        private static BodyIndex _brotherIndex = BodyIndex.None;
+        private static BodyIndex _hurtIndex = BodyIndex.None;
 
         internal static bool Enabled
         {
@@ -288,12 +288,13 @@ namespace ElvoNia
 
             // 2) 按 BodyIndex 比对（Brother / BrotherHurt）
             EnsureBodyIndexes();
-            // -1 marks an index that was not found, so an unresolved index never matches a body.
-            if (_brotherIndex != (BodyIndex)(-1) && body.bodyIndex == _brotherIndex)
+            // BodyIndex.None marks an index that was not found, so an unresolved index never matches a
+            // body.
+            if (_brotherIndex != BodyIndex.None && body.bodyIndex == _brotherIndex)
             {
                 return true;
             }
-            if (_hurtIndex != (BodyIndex)(-1) && body.bodyIndex == _hurtIndex)
+            if (_hurtIndex != BodyIndex.None && body.bodyIndex == _hurtIndex)
             {
                 return true;
             }
@@ -314,8 +315,8 @@ namespace ElvoNia
                 _brotherIndex = BodyCatalog.FindBodyIndex("BrotherBody");
                 _hurtIndex = BodyCatalog.FindBodyIndex("BrotherHurtBody");
                 // The result is cached only when at least one index was found. While both are
-                // still -1, the catalog lookup is retried on every call.
-                _catalogChecked = _brotherIndex != (BodyIndex)(-1) || _hurtIndex != (BodyIndex)(-1);
+                // still BodyIndex.None, the catalog lookup is retried on every call.
+                _catalogChecked = _brotherIndex != BodyIndex.None || _hurtIndex != BodyIndex.None;
             }
             catch (Exception)
             {
